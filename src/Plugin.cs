@@ -772,6 +772,7 @@ namespace FateBound
             cfgPollAt = now + 1.0f;
             try
             {
+                if (!cfgWatched && Difficulty != null) cfgLastDifficulty = Difficulty.Value;
                 // Clients following the host skip file watching entirely, but still mark
                 // cfgWatched. When they leave the room, or turn off following, the next pass
                 // compares against stale cfgLastText and reloads at once.
