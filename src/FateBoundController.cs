@@ -230,6 +230,8 @@ namespace FateBound
                 }
                 Hide();
             }
+            // 读数放在 UpdateInner 之后，「本机生效」才是这一帧的结果。
+            HandleDebugKey();
             // 再跑诊断：即便 UpdateInner 半路炸了，绘制 / 计数　照样记，定位才有东西看。
             DiagTick();
         }
@@ -251,7 +253,6 @@ namespace FateBound
             if (ch == null || ch.isBot || ch.Ghost != null) { Deactivate(); Hide(); return; }
 
             SyncTick();
-            HandleDebugKey();
 
             if (Plugin.DisableInAirport != null && Plugin.DisableInAirport.Value && ch.inAirport)
             {
