@@ -240,6 +240,8 @@ namespace FateBound
         private void UpdateInner()
         {
             active = false;
+            // 房主关掉锁链后也要广播，客机才会跟着一起关。
+            SyncTick();
 
             if (Plugin.Enabled == null || !Plugin.Enabled.Value)
             {
@@ -251,8 +253,6 @@ namespace FateBound
             if (ch == null) ch = base.GetComponent<Character>();
             // 机器人或灵魂身上不挂绳。
             if (ch == null || ch.isBot || ch.Ghost != null) { Deactivate(); Hide(); return; }
-
-            SyncTick();
 
             if (Plugin.DisableInAirport != null && Plugin.DisableInAirport.Value && ch.inAirport)
             {
