@@ -191,8 +191,11 @@ namespace UnityEngine
         public static void Release(KeyCode k) { held.Remove(k); }
         internal static void EndFrame() { pressed.Clear(); }
 
-        public static bool GetKey(KeyCode k) => held.Contains(k);
-        public static bool GetKeyDown(KeyCode k) => pressed.Contains(k);
+        // Set by the host part to play a game whose legacy input is switched off: every read throws it.
+        public static Exception Failure { get; set; }
+
+        public static bool GetKey(KeyCode k) => Failure == null ? held.Contains(k) : throw Failure;
+        public static bool GetKeyDown(KeyCode k) => Failure == null ? pressed.Contains(k) : throw Failure;
     }
 
     public static class Resources
