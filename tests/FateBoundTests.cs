@@ -336,17 +336,18 @@ namespace FateBound.Tests
             Assert.Equal(11, capped.Points.Length);
 
             // Slack 5 is held to 0.25 m of length (sag √(3·20·0.25/8) ≈ 1.37 m); a maxSag of 0 counts as 2 m.
-            float Sag(bool memory, int steps)
+            float Sag(float maxSag, bool memory, int steps)
             {
                 Plugin.ChainMemory.Value = memory;
-                PhysicsChain c = new PhysicsChain(0.5f, 0.15f, 400, 5f, 0.65f, 0.15f, 0f);
+                PhysicsChain c = new PhysicsChain(0.5f, 0.15f, 400, 5f, 0.65f, 0.15f, maxSag);
                 c.Reset(Vector3.zero, to);
                 for (int i = 0; i < steps; i++) c.Step(Vector3.zero, to, 0.02f, 1, false);
                 return -c.Points.Min(p => p.y);
             }
-            Assert.InRange(Sag(true, 60), 1.3f, 1.4f);
-            Assert.Equal(Sag(false, 1), Sag(false, 60));
-            Assert.True(Sag(false, 60) < 1.1f);
+            Assert.InRange(Sag(0f, true, 60), 1.3f, 1.4f);
+            Assert.Equal(0.5f, Sag(0.5f, true, 60), 3);
+            Assert.Equal(Sag(0f, false, 1), Sag(0f, false, 60));
+            Assert.True(Sag(0f, false, 60) < 1.1f);
         }
 
         [Fact]
