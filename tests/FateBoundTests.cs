@@ -351,6 +351,22 @@ namespace FateBound.Tests
         }
 
         [Fact]
+        public void Pairing_ACampfireAdvanceReshufflesNearestWebAwayFromTheLastPairs()
+        {
+            World.Start("[命运绑定.链条]\n立体链环 = false\n");
+            World.Spawn(0, local: true);
+            World.Spawn(2);
+            World.Spawn(5);
+            bool MeToFarthest() => World.Lines.Any(l => l.GetPosition(0).x == 0f && l.GetPosition(l.positionCount - 1).x == 5f);
+            World.Frames(30);
+            Assert.False(MeToFarthest());
+            MapHandler.CurrentSegmentNumber++;
+            World.Frames(30);
+            Assert.True(World.Said("Chain order reshuffled"));
+            Assert.True(MeToFarthest());
+        }
+
+        [Fact]
         public void F10_ReadoutForEachPlayerInNoticesAndTheDebugFile_ThePanelNamesTheInputChannel()
         {
             World.Start();
