@@ -213,7 +213,6 @@ namespace UnityEngine
     public static class Screen
     {
         public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
     }
 
     public class Camera : Behaviour
@@ -222,7 +221,7 @@ namespace UnityEngine
         public static Camera main => allCameras.FirstOrDefault();
     }
 
-    public enum EventType { Repaint, Layout }
+    public enum EventType { Repaint }
 
     public class Event
     {
