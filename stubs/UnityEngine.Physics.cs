@@ -33,13 +33,14 @@ namespace UnityEngine
         internal Vector3 Min(Vector3 p) => p + center - size * 0.5f;
         internal Vector3 Max(Vector3 p) => p + center + size * 0.5f;
 
-        internal Vector3 Closest(Vector3 p)
+        // The box's point nearest to p, with the box placed at `at`.
+        internal Vector3 Closest(Vector3 p, Vector3 at)
         {
-            Vector3 lo = Min(transform.position), hi = Max(transform.position);
+            Vector3 lo = Min(at), hi = Max(at);
             return new Vector3(Mathf.Clamp(p.x, lo.x, hi.x), Mathf.Clamp(p.y, lo.y, hi.y), Mathf.Clamp(p.z, lo.z, hi.z));
         }
 
-        internal bool Contains(Vector3 p) => (Closest(p) - p).sqrMagnitude == 0f;
+        internal bool Overlaps(Vector3 p, float radius) => (Closest(p, transform.position) - p).sqrMagnitude <= radius * radius;
     }
 
     public static class Physics
@@ -111,13 +112,13 @@ namespace UnityEngine
         }
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) =>
-            Boxes().Any(b => (b.Closest(position) - position).sqrMagnitude <= radius * radius);
+            Boxes().Any(b => b.Overlaps(position, radius));
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction q)
         {
             int n = 0;
             foreach (BoxCollider box in Boxes())
-                if (n < results.Length && (box.Closest(position) - position).sqrMagnitude <= radius * radius) results[n++] = box;
+                if (n < results.Length && box.Overlaps(position, radius)) results[n++] = box;
             return n;
         }
 
@@ -131,8 +132,7 @@ namespace UnityEngine
             float r = sphere.radius;
             Vector3 lo = box.Min(positionB), hi = box.Max(positionB);
             Vector3 p = positionA;
-            Vector3 closest = new Vector3(Mathf.Clamp(p.x, lo.x, hi.x), Mathf.Clamp(p.y, lo.y, hi.y), Mathf.Clamp(p.z, lo.z, hi.z));
-            Vector3 away = p - closest;
+            Vector3 away = p - box.Closest(p, positionB);
             if (away.sqrMagnitude > 0f)
             {
                 float d = away.magnitude;
