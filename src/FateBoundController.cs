@@ -1542,7 +1542,6 @@ namespace FateBound
         {
             graceTimer = 0f;
             poisonAccum = 0f;
-            dragAccum = 0f;
         }
 
         // ----------------------------------------------------------------- 绘制

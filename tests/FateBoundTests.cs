@@ -185,6 +185,14 @@ namespace FateBound.Tests
             World.Frames(60, () => mate.transform.position += Vector3.right * 0.1f);
             Assert.Contains(me.Forces, f => f.x > 1f);
 
+            // Walking away from a standing teammate: the drag toward it grows over 拖拽渐满秒数.
+            World.Start();
+            me = World.Spawn(0, local: true);
+            World.Spawn(8);
+            World.Frames(150, () => me.transform.position += Vector3.left * 0.06f);
+            Assert.True(me.Forces.Count > 50 && me.Forces.All(f => f.x > 0f));
+            Assert.True(me.Forces.Last().x > 20f * me.Forces[10].x, me.Forces[10].x + " -> " + me.Forces.Last().x);
+
             World.Start("[命运绑定]\n难度 = Hell\n");
             me = World.Spawn(0, local: true);
             World.Spawn(-10);
