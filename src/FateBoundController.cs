@@ -211,6 +211,7 @@ namespace FateBound
         [PunRPC]
         public void RPCA_FateBoundSync(byte[] blob)
         {
+            if (Plugin.SyncFromHost == null || !Plugin.SyncFromHost.Value) return;
             Plugin.ApplySyncBlob(blob);
         }
 

@@ -136,6 +136,12 @@ namespace FateBound.Tests
             Assert.Equal(4f, Plugin.TugStartDistance.Value);
             Assert.True(Plugin.Enabled.Value);
 
+            // A client with 跟随房主参数 = false keeps its own values.
+            Plugin.SyncFromHost.Value = false;
+            syncs[0].View.Receive("RPCA_FateBoundSync", new object[] { blob });
+            Assert.Equal(4f, Plugin.TugStartDistance.Value);
+            Plugin.SyncFromHost.Value = true;
+
             PhotonNetwork.DeliverOutbox();
             Assert.Equal(9f, Plugin.TugStartDistance.Value);
             Assert.False(Plugin.Enabled.Value);
