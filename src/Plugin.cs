@@ -398,6 +398,8 @@ namespace FateBound
                 if (!Photon.Pun.PhotonNetwork.InRoom) return;
                 // The host is the source of truth, so it never corrects itself.
                 if (Photon.Pun.PhotonNetwork.IsMasterClient) return;
+                // With 启停由房主统一控制 off, each player keeps their own switch.
+                if (ToggleByHost != null && !ToggleByHost.Value) return;
                 if (Enabled == null) return;
                 // Writing only on a mismatch avoids a config write and a notification on every
                 // frame.
@@ -726,7 +728,9 @@ namespace FateBound
             // Captured before the bools are overwritten, so the notice below fires only on a real
             // change and not on every periodic broadcast.
             bool oldEnabled = Enabled.Value;
-            for (int i = 0; i < SyncBool.Length; i++) SyncBool[i].Value = blob[o + i] != 0;
+            // The host's 启用 is taken only while its 启停由房主统一控制 is on.
+            bool byHost = blob[o + System.Array.IndexOf(SyncBool, ToggleByHost)] != 0;
+            for (int i = 0; i < SyncBool.Length; i++) if (SyncBool[i] != Enabled || byHost) SyncBool[i].Value = blob[o + i] != 0;
             o += SyncBool.Length;
             // Remember what the host sent, so that EnforceHostVisuals and EnforceHostChainToggle
             // can later undo local edits. These flags become true only after at least one packet

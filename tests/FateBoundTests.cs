@@ -153,6 +153,18 @@ namespace FateBound.Tests
             Assert.False(Plugin.Enabled.Value);
             Assert.True(Plugin.DrawChain.Value);
             Assert.True(World.Said("clients can't override it (restored: OFF)"));
+
+            // Under a host with 启停由房主统一控制 off, the client's own F9 holds, past the next
+            // frame and the host's next blob.
+            Plugin.ToggleByHost.Value = false;
+            byte[] free = Plugin.BuildSyncBlob();
+            Plugin.ToggleByHost.Value = true;
+            syncs[0].View.Receive("RPCA_FateBoundSync", new object[] { free });
+            World.Press(KeyCode.F9);
+            World.Frames(1);
+            Assert.True(Plugin.Enabled.Value);
+            syncs[0].View.Receive("RPCA_FateBoundSync", new object[] { free });
+            Assert.True(Plugin.Enabled.Value);
         }
 
         [Fact]
