@@ -2603,6 +2603,7 @@ namespace FateBound
                 }
                 if (link.line != null && link.line.gameObject != null) Destroy(link.line.gameObject);
                 if (link.linkRend != null && link.linkRend.gameObject != null) Destroy(link.linkRend.gameObject);
+                if (link.linkMesh != null) Destroy(link.linkMesh);
                 link.linkMesh = null;
                 link.linkMat = null;
             }

@@ -715,9 +715,11 @@ namespace FateBound
             // breaks sync with any peer running the other layout.
             if (I() != SYNC_MAGIC) return false;
             if (I() != SyncFloat.Length) return false;
-            // The floats are written in place as they are read. If a later check fails, the
-            // floats, and possibly the bools, have already been applied, so "discard the whole
-            // packet" holds only for the parts not yet reached.
+            // The bool and int counts and the length are checked before anything is written, so
+            // a packet with another layout is discarded whole.
+            int bo = o + SyncFloat.Length * 4, io = bo + 4 + SyncBool.Length;
+            if (io + 4 + SyncInt.Length * 4 > blob.Length) return false;
+            if (System.BitConverter.ToInt32(blob, bo) != SyncBool.Length || System.BitConverter.ToInt32(blob, io) != SyncInt.Length) return false;
             if (o + SyncFloat.Length * 4 > blob.Length) return false;
             for (int i = 0; i < SyncFloat.Length; i++)
                 SyncFloat[i].Value = System.BitConverter.ToSingle(blob, o + i * 4);
@@ -743,8 +745,6 @@ namespace FateBound
                     ? Loc.T("命运锁链被房主开启了", "The Fate Chain was enabled by the host")
                     : Loc.T("命运锁链被房主关闭了", "The Fate Chain was disabled by the host"));
 
-            // The bools are already applied by the time this int block is checked, so a bad int
-            // section still leaves the bools changed.
             if (I() != SyncInt.Length) return false;
             if (o + SyncInt.Length * 4 > blob.Length) return false;
             // Writes ChainMaxPoints as is. No range clamp happens here.
