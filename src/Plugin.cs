@@ -381,7 +381,7 @@ namespace FateBound
             FixStaminaScale();
             ApplyDifficulty();
             // Patches are applied last, so every ConfigEntry the patches read is already bound.
-            new Harmony(Guid).PatchAll(typeof(FateBoundPatch));
+            new Harmony(Guid).CreateClassProcessor(typeof(FateBoundPatch)).Patch();
             Logger.LogInfo(PluginName + " v" + PluginVersion + " 已加载，难度=" + Difficulty.Value
                 + "，切换键=" + ToggleKey.Value);
         }
