@@ -287,8 +287,8 @@ namespace FateBound
             if (ch.IsLocal && !announcedThisSession)
             {
                 announcedThisSession = true;
-                FateNotify(Loc.T("命运绑定 v0.5.2 已生效　F9 开关　F10 读数", "FateBound v0.5.2 is active   F9 toggle   F10 readout"));
-                Plugin.LogLine("命运绑定 v0.5.2 已在关卡内生效");
+                FateNotify(Loc.T("命运绑定 v" + Plugin.PluginVersion + " 已生效　F9 开关　F10 读数", "FateBound v" + Plugin.PluginVersion + " is active   F9 toggle   F10 readout"));
+                Plugin.LogLine("命运绑定 v" + Plugin.PluginVersion + " 已在关卡内生效");
             }
 
             if (ch.IsLocal) ShareStatuses();      // ② 把新增的负面状态分摊走
@@ -1357,14 +1357,14 @@ namespace FateBound
             if (players.Count == 0) CollectPlayers();
 
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine(Loc.T("===== 命运绑定 v", "===== FateBound v") + "0.5.2" + Loc.T(" 调试读数 ", " debug readout ") + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " =====");
+            sb.AppendLine(Loc.T("===== 命运绑定 v", "===== FateBound v") + Plugin.PluginVersion + Loc.T(" 调试读数 ", " debug readout ") + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " =====");
             sb.AppendLine(Loc.T("本机生效=", "active here=") + active + Loc.T("  场上玩家=", "  players=") + players.Count
                 + Loc.T("  最近队友距离=", "  nearest teammate=") + (nearest != null ? nearestDist.ToString("F1") + "m" : Loc.T("无", "none")));
             sb.AppendLine(Loc.T("拖拽开关=", "tug=") + (Plugin.EnableTug != null && Plugin.EnableTug.Value)
                 + Loc.T("  绷紧度=", "  tautness=") + (nearest != null ? Tautness(ch.Center, nearest.Center).ToString("F2") : "-")
                 + Loc.T("  （0.00 松 / 1.00 满；≥0.5 就会弹绷紧提示）", "  (0.00 slack / 1.00 taut; 0.5 or more shows the taut warning)"));
 
-            FateNotify(Loc.T("命运绑定 v", "FateBound v") + "0.5.2" + Loc.T("\u3000生效=", "   active=") + active + Loc.T("\u3000读到玩家=", "   players read=") + players.Count);
+            FateNotify(Loc.T("命运绑定 v", "FateBound v") + Plugin.PluginVersion + Loc.T("\u3000生效=", "   active=") + active + Loc.T("\u3000读到玩家=", "   players read=") + players.Count);
             if (players.Count == 0)
                 FateNotify(Loc.T("没读到玩家：大厅内不生效，请进关卡、两人以上再按 F10", "No players found — the mod is off in the lobby. Start a run with 2+ players"));
 
@@ -2112,7 +2112,7 @@ namespace FateBound
 
                 GUI.Box(new Rect(10f, 30f, width, height), "");
                 GUI.Label(new Rect(20f, 36f, width - 20f, 24f),
-                    Loc.T("命运绑定 v", "FateBound v") + "0.5.2" + Loc.T(" 自检／诊断\u3000（F10 关闭）", " self-check / diagnostics   (F10 to close)"),
+                    Loc.T("命运绑定 v", "FateBound v") + Plugin.PluginVersion + Loc.T(" 自检／诊断\u3000（F10 关闭）", " self-check / diagnostics   (F10 to close)"),
                     selfCheckTitle);
                 GUI.Label(new Rect(20f, 62f, width - 20f, height - 38f), selfCheckText, selfCheckStyle);
             }
