@@ -291,11 +291,11 @@ namespace FateBound
                 Plugin.LogLine("命运绑定 v" + Plugin.PluginVersion + " 已在关卡内生效");
             }
 
-            if (ch.IsLocal) ShareStatuses();      // ② 把新增的负面状态分摊走
+            if (ch.IsLocal) ShareStatuses();      // 把新增的负面状态分摊走
 
             if (ch.IsLocal) HandlePull();
-            if (ch.IsLocal) RescueTick();             // ③
-            DistancePoison();                         // ④
+            if (ch.IsLocal) RescueTick();
+            DistancePoison();
 
             if (ch.IsLocal) PreparePairs();           // 先算好链对
 
@@ -308,7 +308,7 @@ namespace FateBound
         {
             if (pairsFrame == Time.frameCount) return;
             pairsFrame = Time.frameCount;
-            // ① 先检查「篝火换段」：应有不同打散、而不是沿用上一段已固定的顺序
+            // 先检查「篝火换段」：应有不同打散、而不是沿用上一段已固定的顺序
             CheckCampfireAdvance();
             BuildPairs();
         }
